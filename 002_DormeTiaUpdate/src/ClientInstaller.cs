@@ -113,7 +113,7 @@ public sealed class ClientInstaller(IClientArchive archive)
             if (++completed % 50 == 0) progress?.Report(new($"Installing client · {completed:N0} / {expected.Count:N0} files", 65 + completed * 35 / expected.Count));
         }
     }
-    private sealed class InlineProgress(Action<long> report)
+    internal sealed class InlineProgress(Action<long> report)
         : IProgress<long> { public void Report(long value) => report(value); }
 }
 public sealed record ManagedFile(string Path, long Bytes, string Sha256);
