@@ -88,7 +88,7 @@ public sealed class HttpsFeed:IFeed,IDisposable
         var r=await http.GetAsync(new Uri(root,path),HttpCompletionOption.ResponseHeadersRead,cancel);
         // A 3xx is turned into InvalidDataException and the response is disposed before throwing.
         if((int)r.StatusCode is >=300 and <400){r.Dispose();throw new InvalidDataException("Feed redirects are not allowed.");}
-        r.EnsureSuccessStatusCode();return r;
+        try{r.EnsureSuccessStatusCode();}catch{r.Dispose();throw;}return r;
     }
     /// <summary>
     /// The 8388608-byte limit matches ManifestLimit. It is checked per chunk, so an oversized body

@@ -35,9 +35,10 @@ sealed class Fixture : IDisposable
 
 sealed class Handler(HttpStatusCode status, string body, long? length = null) : HttpMessageHandler
 {
+    public HttpResponseMessage? Response;
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
     {
         var content = new ByteArrayContent(Encoding.UTF8.GetBytes(body)); if (length is { } n) content.Headers.ContentLength = n;
-        return Task.FromResult(new HttpResponseMessage(status) { Content = content, RequestMessage = request });
+        return Task.FromResult(Response = new HttpResponseMessage(status) { Content = content, RequestMessage = request });
     }
 }

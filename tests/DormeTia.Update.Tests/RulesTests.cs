@@ -13,6 +13,9 @@ public sealed class RulesTests
         await Assert.ThrowsAsync<InvalidDataException>(() => Feed(HttpStatusCode.Found, "").Download(file, target, null!, default));
         await Assert.ThrowsAsync<InvalidDataException>(() => Feed(HttpStatusCode.OK, "bigger").Download(file, target, null!, default));
         Assert.Throws<InvalidDataException>(() => new HttpsFeed(new Uri("http://feed.test/client/"), new Handler(HttpStatusCode.OK, "")));
+        var missing = new Handler(HttpStatusCode.NotFound, "");
+        await Assert.ThrowsAsync<HttpRequestException>(() => new HttpsFeed(new Uri("https://feed.test/client/"), missing).Manifest(default));
+        Assert.Throws<ObjectDisposedException>(() => missing.Response!.Content.ReadAsStream());
         Directory.Delete(dir, true);
     }
 
