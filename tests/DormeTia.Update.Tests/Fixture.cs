@@ -2,7 +2,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using DormeTia.Update;
 namespace DormeTia.Update.Tests;
 
 /// <summary>A client folder and a candidate release folder in temp, with a signing key of the test's own.</summary>

@@ -1,5 +1,4 @@
 using System.Net;
-using DormeTia.Update;
 namespace DormeTia.Update.Tests;
 
 public sealed class RulesTests

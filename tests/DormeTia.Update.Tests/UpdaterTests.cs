@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
-using DormeTia.Update;
 namespace DormeTia.Update.Tests;
 
 public sealed class UpdaterTests : IDisposable
