@@ -86,7 +86,7 @@ public sealed class ClientInstaller(IClientArchive archive)
         // The hash is checked before parsing, so only the approved bytes reach the JSON reader.
         if (Convert.ToHexStringLower(SHA256.HashData(inventoryBytes)) != PayloadSha256) throw new InvalidDataException("Approved client inventory differs.");
         using JsonDocument doc = JsonDocument.Parse(inventoryBytes);
-        if (doc.RootElement.GetProperty("version").GetString() != "0.1.7-beta.20261019" || doc.RootElement.GetProperty("mainSha256").GetString() != "004c743e5b6423d810a66e8aec980e021b97d02c7fefc7273b665115a8700be1") 
+        if (doc.RootElement.GetProperty("version").GetString() != "0.1.7-beta.20261019" || doc.RootElement.GetProperty("mainSha256").GetString() != Policy.InventoryMainHash) 
             throw new InvalidDataException("Approved client identity differs.");
         // ToDictionary throws on paths that differ only by case. GetProperty throws when a field
         // is absent.

@@ -88,10 +88,9 @@ public sealed class HttpsFeed:IFeed,IDisposable
         try{r.EnsureSuccessStatusCode();}catch{r.Dispose();throw;}return r;
     }
     /// <summary>
-    /// The 8388608-byte limit matches ManifestLimit. It is checked per chunk, so an oversized body
-    /// is never fully buffered.
+    /// Policy.ManifestLimit is checked per chunk, so an oversized body is never fully buffered.
     /// </summary>
-    public async Task<byte[]> Manifest(CancellationToken cancel){using var r=await Get("manifest.json",cancel);using var s=await r.Content.ReadAsStreamAsync(cancel);using var o=new MemoryStream();var b=new byte[65536];int c;while((c=await s.ReadAsync(b,cancel))>0){if(o.Length+c>8388608)throw new InvalidDataException("Manifest too large.");await o.WriteAsync(b.AsMemory(0,c),cancel);}return o.ToArray();}
+    public async Task<byte[]> Manifest(CancellationToken cancel){using var r=await Get("manifest.json",cancel);using var s=await r.Content.ReadAsStreamAsync(cancel);using var o=new MemoryStream();var b=new byte[65536];int c;while((c=await s.ReadAsync(b,cancel))>0){if(o.Length+c>Policy.ManifestLimit)throw new InvalidDataException("Manifest too large.");await o.WriteAsync(b.AsMemory(0,c),cancel);}return o.ToArray();}
     public async Task Download(ManagedFile file,string target,IProgress<long>? progress,CancellationToken cancel)
     {
         // Content-Length is optional. When it is absent, the byte count in the loop below enforces

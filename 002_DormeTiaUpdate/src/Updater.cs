@@ -90,10 +90,10 @@ public sealed partial class Updater(Policy policy, string publicKey, IFeed feed,
     public static bool CanAdopt(string root) => Directory.Exists(root)
         && Directory.Exists(Policy.Safe(root, "Data"))
         && File.Exists(Policy.Safe(root, "Main.exe"))
-        && (Policy.Hash(Policy.Safe(root, "Main.exe")) is "8924b1d17e68f5aba81630ff1a135629c3404c2edd0e412dfe4cb7acd8d553bb"
-            or "712871d585ba20db7311b79344fa44b856970217d4e918ed59063c28218730e1"
-            or "01d8665cdf0e6aa85c8898a46fa0b6ebc623955c901f78c313ddac143ca00e2f"
-            or "004c743e5b6423d810a66e8aec980e021b97d02c7fefc7273b665115a8700be1");
+        && (Policy.Hash(Policy.Safe(root, "Main.exe")) is Policy.MainHash
+            or Policy.WcoinRefillMainHash
+            or Policy.WcoinPetLabelMainHash
+            or Policy.InventoryMainHash);
     public bool CanSelect(string root) => Directory.Exists(root)
         && Directory.Exists(Policy.Safe(root, "Data"))
         && (Accepted(root) is not null || CanAdopt(root));
@@ -101,8 +101,8 @@ public sealed partial class Updater(Policy policy, string publicKey, IFeed feed,
     {
         var path = Policy.Safe(root, ".dormetia-update/accepted-manifest.json");
         if (!File.Exists(path)) return null;
-        // Size is capped at 8 MiB (8,388,608 bytes) before the whole file is read.
-        if (new FileInfo(path).Length > 8 * 1048576) throw new InvalidDataException("Saved signed manifest too large.");
+        // Size is capped at ManifestLimit before the whole file is read.
+        if (new FileInfo(path).Length > Policy.ManifestLimit) throw new InvalidDataException("Saved signed manifest too large.");
         return policy.Read(File.ReadAllBytes(path), publicKey);
     }
     /// <summary>
