@@ -10,7 +10,6 @@ namespace DormeTia.Update;
 
 public sealed partial class Updater(Policy policy, string publicKey, IFeed feed, Func<bool>? running = null)
 {
-    private Policy policy = policy; private string publicKey = publicKey; private IFeed feed = feed; private Func<bool>? running = running;
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern SafeFileHandle CreateFileW(string path, uint access, uint share, nint security, uint creation, uint flags, nint template);
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
