@@ -29,7 +29,7 @@ fi
 grep -qE '^127\.0\.0\.1[[:space:]]+updates\.example$' /etc/hosts || echo '127.0.0.1 updates.example' >> /etc/hosts
 
 rid=win-x64; [ "$(uname -m)" != aarch64 ] || rid=win-arm64
-dotnet publish 001_DormeTiaLauncher -c Release -r "$rid" --self-contained -o "$state/launcher" -v q -nologo
+dotnet publish src/DormeTia.Launcher -c Release -r "$rid" --self-contained -o "$state/launcher" -v q -nologo
 dotnet build stubs/UpdateServer -c Release -o "$state/server" -v q -nologo
 Kestrel__Certificates__Default__Path="$state/updates.example.crt" Kestrel__Certificates__Default__KeyPath="$state/updates.example.key" \
   dotnet "$state/server/UpdateServer.dll" "$client" "$sequence" "$state/release" "${archive[@]}" &
